@@ -72,6 +72,22 @@ namespace BootloaderStarter.Tests
                 Application.DoEvents();
         }
 
+        // Works the modal dialog that the next click opens, from a Timer started before it.
+        private void WhenDialogOpens(Action<Form> work)
+        {
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form);
+                if (dialog != null)
+                {
+                    timer.Stop();
+                    work(dialog);
+                }
+            };
+            timer.Start();
+        }
+
         private void StartUnit(string firmware)
         {
             var start = new ProcessStartInfo("python3")
@@ -164,6 +180,81 @@ namespace BootloaderStarter.Tests
                 "USB\\VID_2E8A&PID_000A",
                 "",
             }, output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.None).Take(7));
+        }
+    
+        [Fact]
+        public void BrowseKeepsTheChosenFileAndCancelEmptiesIt()
+        {
+            string file = Path.Combine(folder, "UX_V28.uf2");
+            File.WriteAllText(file, "");
+            WhenDialogOpens(dialog =>
+            {
+                dialog.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+                dialog.AcceptButton.PerformClick();
+            });
+            Click("btn_Browse");
+            Assert.Equal("UX_V28.uf2", Get<TextBox>("textBox_FileName").Text);
+            Assert.Equal(file, Get<string>("FirmwareFilename"));
+
+            WhenDialogOpens(dialog => dialog.CancelButton.PerformClick());
+            Click("btn_Browse");
+            Assert.Equal("No file selected", Get<TextBox>("textBox_FileName").Text);
+            Assert.Equal("", Get<string>("FirmwareFilename"));
+        }
+
+        [Fact]
+        public void ProgramWithNoFileTouchesNoPortAndTheTimerClearsInfo()
+        {
+            StartUnit("UX FW V28");
+            var info = Get<TextBox>("textBox_Info");
+
+            Click("btnProgramUX");
+            Assert.Equal("No file selected.", info.Text);
+            Assert.False(unit.HasExited);
+            Assert.DoesNotContain(events, e => e.StartsWith("unit: got"));
+
+            PumpUntil(() => info.Text == "", 5000);
+            Assert.Equal("", info.Text);
+        }
+
+        [Fact]
+        public void ProgramResetsTheUnitThenWaitsForItsDrive()
+        {
+            StartUnit("UX FW V28");
+            string file = Path.Combine(folder, "UX_V28.uf2");
+            File.WriteAllText(file, "");
+            typeof(ZenleTor).GetField("FirmwareFilename", Private).SetValue(form, file);
+            var info = Get<TextBox>("textBox_Info");
+            info.TextChanged += (s, e) => Log("info: " + info.Text);
+
+            Click("btnProgramUX");
+            PumpUntil(() => unit.HasExited && Logged("unit: 1200 baud touch: rebooting into the bootloader"));
+            // No RPI-RP2 drive can appear to Mono, so the copy fails after the wait.
+            Assert.Equal(new[]
+            {
+                "info: Searching for connected device.",
+                "info: COM Port: COM7",
+                "unit: 1200 baud touch: rebooting into the bootloader",
+                "info: UX bootloader triggered successfully.",
+                "info: USB Drive is not connected or timed out.",
+                "info: Copying firmware to UX.",
+                "info: Failed to copy the file to the UX.",
+            }, events.Skip(1));
+        }
+
+        [Fact]
+        public void AboutTellsHowToUseTheProgram()
+        {
+            string message = null;
+            WhenDialogOpens(dialog =>
+            {
+                message = (string)dialog.GetType().GetField("msgbox_text", Private).GetValue(dialog);
+                dialog.AcceptButton.PerformClick();
+            });
+            Click("but_About");
+            Assert.Contains("press the 'Program UX Firmware' button", message);
+            Assert.True(form.Enabled);
+            Assert.Equal(new Form[] { form }, Application.OpenForms.Cast<Form>());
         }
     }
 }
