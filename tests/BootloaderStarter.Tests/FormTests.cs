@@ -88,11 +88,24 @@ namespace BootloaderStarter.Tests
             timer.Start();
         }
 
-        private void StartUnit(string firmware)
+        // Clicks the button, reads the message box it opens (Mono's) and closes it with OK.
+        private string ClickAndReadMessageBox(string button)
+        {
+            string message = null;
+            WhenDialogOpens(dialog =>
+            {
+                message = (string)dialog.GetType().GetField("msgbox_text", Private).GetValue(dialog);
+                dialog.AcceptButton.PerformClick();
+            });
+            Click(button);
+            return message;
+        }
+
+        private void StartUnit(string firmware, string port = "COM7")
         {
             var start = new ProcessStartInfo("python3")
             {
-                Arguments = "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ux_device.py") + "\" COM7 \"" + firmware + "\"",
+                Arguments = "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ux_device.py") + "\" " + port + " \"" + firmware + "\"",
                 WorkingDirectory = folder,
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -101,7 +114,7 @@ namespace BootloaderStarter.Tests
             unit = Process.Start(start);
             unit.OutputDataReceived += (s, e) => { if (e.Data != null) Log("unit: " + e.Data); };
             unit.BeginOutputReadLine();
-            PumpUntil(() => Logged("unit: UX on COM7"));
+            PumpUntil(() => Logged("unit: UX on " + port));
         }
 
         [Fact]
@@ -144,11 +157,26 @@ namespace BootloaderStarter.Tests
         }
 
         [Fact]
-        public void ClosePortClosesAQueryThatGotNoReply()
+        public void CheckFwFindsTheUnitAmongOtherDevices()
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "Win32_PnPEntity"));
+            File.WriteAllText(Path.Combine(folder, "Win32_PnPEntity", "COM1"), "Caption=Communications Port (COM1)\n");
+            File.WriteAllText(Path.Combine(folder, "Win32_PnPEntity", "HUB"), "Caption=USB Serial Device hub\n");
+            StartUnit("UX FW V28", "COM12");
+
+            Click("btn_CheckFW");
+            Assert.Equal("Checking COM12.", Get<TextBox>("textBox_CheckFW").Text);
+            PumpUntil(() => Logged("unit: got b'INFO\\n'"));
+            Assert.True(Logged("unit: got b'INFO\\n'"));
+        }
+
+        [Fact]
+        public void CheckFwRefusesASecondQueryUntilClosePort()
         {
             StartUnit("UX FW V28");
             Click("btn_CheckFW");
             Assert.True(Get<SerialPort>("serialPort").IsOpen);
+            Assert.Equal("COM port is already open.", ClickAndReadMessageBox("btn_CheckFW"));
 
             Click("btnClosePort");
             Assert.False(Get<SerialPort>("serialPort").IsOpen);
@@ -245,14 +273,7 @@ namespace BootloaderStarter.Tests
         [Fact]
         public void AboutTellsHowToUseTheProgram()
         {
-            string message = null;
-            WhenDialogOpens(dialog =>
-            {
-                message = (string)dialog.GetType().GetField("msgbox_text", Private).GetValue(dialog);
-                dialog.AcceptButton.PerformClick();
-            });
-            Click("but_About");
-            Assert.Contains("press the 'Program UX Firmware' button", message);
+            Assert.Contains("press the 'Program UX Firmware' button", ClickAndReadMessageBox("but_About"));
             Assert.True(form.Enabled);
             Assert.Equal(new Form[] { form }, Application.OpenForms.Cast<Form>());
         }
