@@ -305,7 +305,7 @@ namespace CommShed
             {
                 // Get all removable drives
                 List<DriveInfo> usbDrives = DriveInfo.GetDrives()
-                    .Where(drive => drive.DriveType == DriveType.Removable && drive.VolumeLabel == usbDriveLabel)
+                    .Where(drive => drive.DriveType == DriveType.Removable && drive.IsReady && drive.VolumeLabel == usbDriveLabel)
                     .ToList();
 
                 // Check if any USB drive with the specified label is found
@@ -371,10 +371,10 @@ namespace CommShed
             try
             {
                 // Create a WMI query
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE Caption LIKE '%(COM%'");
-
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE Caption LIKE '%(COM%'"))
+                using (ManagementObjectCollection queryCollection = searcher.Get())
                 // Loop through the query results
-                foreach (ManagementObject queryObj in searcher.Get())
+                foreach (ManagementObject queryObj in queryCollection)
                 {
                     string deviceDescription = queryObj["Caption"]?.ToString();
 
@@ -504,7 +504,7 @@ namespace CommShed
             // first part.
             string data = serialPort.ReadExisting();
             UpdateTextBox(data);
-            CloseSerialPort();
+            BeginInvoke(new Action(CloseSerialPort));
         }
         private void CloseSerialPort()
         {
@@ -520,7 +520,7 @@ namespace CommShed
             // to the same form thread, so either one gives the same answer.
             if (textBox1.InvokeRequired)
             {
-                textBox_CheckFW.Invoke(new Action<string>(UpdateTextBox), text);
+                textBox_CheckFW.BeginInvoke(new Action<string>(UpdateTextBox), text);
             }
             else
             {
@@ -849,10 +849,13 @@ namespace CommShed
         protected override void Dispose(bool disposing)
         {
             // The components container disposes only what the designer registered in it. The
-            // serialPort and timer created outside InitializeComponent are not part of it.
+            // serialPort and timer created outside InitializeComponent are not part of it, so
+            // they are disposed here.
             if (disposing && (components != null))
             {
                 components.Dispose();
+                serialPort.Dispose();
+                timer.Dispose();
             }
             base.Dispose(disposing);
         }

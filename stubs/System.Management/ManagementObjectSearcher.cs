@@ -50,7 +50,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> objects;
 
@@ -62,6 +62,10 @@ namespace System.Management
         public IEnumerator GetEnumerator()
         {
             return objects.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
         }
     }
 

@@ -141,7 +141,8 @@ namespace BootloaderStarter.Tests
             // thread, as the port does on Windows.
             var handler = typeof(ZenleTor).GetMethod("SerialPort_DataReceived", Private);
             Task received = Task.Run(() => handler.Invoke(form, new object[] { port, null }));
-            PumpUntil(() => received.IsCompleted);
+            // The handler hands the reply and the close to the form's thread.
+            PumpUntil(() => received.IsCompleted && !port.IsOpen);
             Assert.Equal("UX FW V28", box.Text.Trim());
             Assert.False(port.IsOpen);
             PumpUntil(() => box.Text == "", 5000);
