@@ -760,7 +760,7 @@ namespace CommShed
         {
             // This is 5000 ms of polling every 100 ms in IsDriveConnected, roughly 50 scans of the
             // drive list.
-            int timer = 5000; // Timeout in milliseconds
+            int timeoutMilliseconds = 5000; // Timeout in milliseconds
 
             SetTextAndStartTimer("Searching for connected device.");
             string desiredDescription = "USB Serial Device";
@@ -786,7 +786,7 @@ namespace CommShed
                 SetTextAndStartTimer("UX bootloader triggered successfully.");
                 // Check if the drive is connected with the specified timer
 
-                bool driveConnected = IsDriveConnected(usbDriveLabel, timer);
+                bool driveConnected = IsDriveConnected(usbDriveLabel, timeoutMilliseconds);
                 
                 // Perform further actions based on the drive connectivity status
                 if (driveConnected)
@@ -1170,8 +1170,8 @@ namespace CommShed
         private string FirmwareFilename;
         //Windows10: Arduino Leonardo
         //Windows11: USB Serial Device
-        private string revC_DEviceDescriptor = "Arduino Leonardo";
-        private string revF_DEviceDescriptor = "";
-        private string revH_DEviceDescriptor = "USB Serial Device";
+        private string revC_DeviceDescriptor = "Arduino Leonardo";
+        private string revF_DeviceDescriptor = "";
+        private string revH_DeviceDescriptor = "USB Serial Device";
     }
 }
