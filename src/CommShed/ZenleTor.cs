@@ -64,8 +64,7 @@ namespace CommShed
 
                 }
                 cboPORT.SelectedIndex = 0;
-                string text11 = " ";
-                textBox1.Text = text11;
+                textBox1.Text = " ";
 
             }
             Version version = Assembly.GetExecutingAssembly().GetName().Version;
@@ -186,7 +185,7 @@ namespace CommShed
             // is built.
             string fileName = textBox_FileName.Text.Replace("\"", string.Empty);
             string path = Assembly.GetExecutingAssembly().Location;
-            string appPath = System.IO.Path.GetDirectoryName((path));
+            string appPath = System.IO.Path.GetDirectoryName(path);
            
             Process p = new Process();
             p.StartInfo.WorkingDirectory = appPath + "\\tools\\bossac";
@@ -841,8 +840,7 @@ namespace CommShed
         private void btnClosePort_Click(object sender, EventArgs e)
         {
             CloseSerialPort();
-            string Title = " ";
-            textBox_CheckFW.Text = Title;
+            textBox_CheckFW.Text = " ";
         }
 
         //----------------
